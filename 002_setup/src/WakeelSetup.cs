@@ -76,7 +76,7 @@ internal static class Setup {
         using (Stream s = Resource("payload.zip")) {
             if (s == null || s.Length == 0) return false;
             using (var sha = SHA256.Create())
-                return string.Equals(BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""), "CDB5E7598DAD9576CB35A164BC8A351FA4145F036790A91933353E7AAD5ADAE6", StringComparison.OrdinalIgnoreCase);
+                return string.Equals(BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""), Build.PayloadSha256, StringComparison.OrdinalIgnoreCase);
         }
     }
 

@@ -276,6 +276,10 @@ internal static partial class Shell
 
   // ---------------- COM helpers ----------------
 
+  /// The Shell Link COM class, created as IShellLinkW.
+  [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+  class ShellLink { }
+
   [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
   interface IShellLinkW
   {
