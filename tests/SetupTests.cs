@@ -1,21 +1,63 @@
-using System.Diagnostics;
+using System;
 using System.IO;
+using System.Text;
 using Xunit;
 
+/// WakeelSetup.exe, the installer: jobs 10 to 13 of jobs.md that run under Mono.
 public class SetupTests
 {
-    // The repository's root, found from the tests' own folder.
-    static readonly string Root = Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+    /// A copy of the installer with one byte changed inside its embedded payload.zip.
+    static string Tampered(Office o)
+    {
+        byte[] exe = File.ReadAllBytes(Office.SetupExe), zip = File.ReadAllBytes(Path.Combine(Office.Root, "002_setup/obj/payload.zip"));
+        Encoding bytes = Encoding.GetEncoding(28591);
+        exe[bytes.GetString(exe).IndexOf(bytes.GetString(zip), StringComparison.Ordinal) + zip.Length / 2] ^= 1;
+        string copy = Path.Combine(o.Home, "WakeelSetup.exe");
+        File.WriteAllBytes(copy, exe);
+        return copy;
+    }
 
     [Fact]
-    public void VerifyAcceptsTheBuiltPayload()
+    public void VerifyChecksThePayload()
     {
-        ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "002_setup/bin", new DirectoryInfo(System.AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/WakeelSetup.exe") + "\" --verify");
-        si.UseShellExecute = false;
-        using (Process p = Process.Start(si))
+        using (Office o = new Office())
         {
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
+            Assert.Equal(0, Office.Exit(o.Start(Office.SetupExe, "--verify")));
+            Assert.Equal(3, Office.Exit(o.Start(Tampered(o), "--verify")));
+        }
+    }
+
+    [Fact]
+    public void PreviewWritesAPng()
+    {
+        using (Office o = new Office())
+        {
+            string png = Path.Combine(o.Home, "preview.png");
+            Assert.Equal(0, Office.Exit(o.Start(Office.SetupExe, "/previewpath=" + png)));
+            Assert.Equal("PNG", Encoding.ASCII.GetString(File.ReadAllBytes(png), 1, 3));
+        }
+    }
+
+    [Fact]
+    public void OptionsWindowCancelInstallsNothing()
+    {
+        using (Office o = new Office())
+        {
+            System.Diagnostics.Process setup = o.Start(Office.SetupExe, "");
+            Assert.True(Office.Answer("تثبيت وكيل", "Escape"), "the options window did not show");
+            Assert.Equal(2, Office.Exit(setup));
+            Assert.False(Directory.Exists(Path.Combine(o.Local, "Programs/Wakeel")));
+        }
+    }
+
+    [Fact]
+    public void InstallStopsOnABadPayload()
+    {
+        using (Office o = new Office())
+        {
+            string dir = Path.Combine(o.Home, "inst");
+            Assert.Equal(1, Office.Exit(o.Start(Tampered(o), "/quiet /installdir=" + dir)));
+            Assert.False(Directory.Exists(dir));
         }
     }
 }
