@@ -15,7 +15,7 @@ using Xunit;
 public sealed class Office : IDisposable
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-    public static readonly string SetupExe = Path.Combine(Root, "002_setup/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/WakeelSetup.exe");
+    public static readonly string SetupExe = Path.Combine(Root, "WakeelSetup/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/WakeelSetup.exe");
     public static readonly string Page = "<title>وكيل</title>";
 
     public readonly string Home = Path.Combine(Path.GetTempPath(), "wakeel-test-" + Guid.NewGuid().ToString("N"));
@@ -40,9 +40,9 @@ public sealed class Office : IDisposable
     /// Copies the laid-out install folder to the given folder, and returns it.
     public string Install(string folder)
     {
-        foreach (string f in Directory.GetFiles(Path.Combine(Root, "002_setup/bin/payload"), "*", SearchOption.AllDirectories))
+        foreach (string f in Directory.GetFiles(Path.Combine(Root, "WakeelSetup/bin/payload"), "*", SearchOption.AllDirectories))
         {
-            string to = folder + f.Substring(Path.Combine(Root, "002_setup/bin/payload").Length);
+            string to = folder + f.Substring(Path.Combine(Root, "WakeelSetup/bin/payload").Length);
             Directory.CreateDirectory(Path.GetDirectoryName(to));
             File.Copy(f, to);
         }

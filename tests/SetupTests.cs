@@ -9,7 +9,7 @@ public class SetupTests
     /// A copy of the installer with one byte changed inside its embedded payload.zip.
     static string Tampered(Office o)
     {
-        byte[] exe = File.ReadAllBytes(Office.SetupExe), zip = File.ReadAllBytes(Path.Combine(Office.Root, "002_setup/obj/payload.zip"));
+        byte[] exe = File.ReadAllBytes(Office.SetupExe), zip = File.ReadAllBytes(Path.Combine(Office.Root, "WakeelSetup/obj/payload.zip"));
         Encoding bytes = Encoding.GetEncoding(28591);
         exe[bytes.GetString(exe).IndexOf(bytes.GetString(zip), StringComparison.Ordinal) + zip.Length / 2] ^= 1;
         string copy = Path.Combine(o.Home, "WakeelSetup.exe");
