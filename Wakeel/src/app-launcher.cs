@@ -432,7 +432,7 @@ internal static class App
                 Directory.Delete(Shell.MenuFolder, true);
 
             if (Shell.SamePath(Shell.RegisteredFolder(), installDir))
-                Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Wakeel", false);
+                Registry.CurrentUser.DeleteSubKeyTree(Shell.UninstallKey, false);
 
             int tries = 0;
             while (true)

@@ -262,14 +262,14 @@ internal static class Setup {
             string arg = network ? "--network" : "";
             if (!noIntegration) {
                 Step("جارٍ إنشاء الاختصارات…");
-                Shell.CreateShortcut(Shell.DesktopShortcut, exe, arg, installDir, icon, "وكيل — نظام إدارة مكتب المحاماة");
+                Shell.CreateShortcut(Shell.DesktopShortcut, exe, arg, installDir, icon, Shell.Title);
                 if (Directory.Exists(Shell.MenuFolder)) foreach (string f in Directory.GetFiles(Shell.MenuFolder, "*.lnk")) File.Delete(f);
                 Shell.CreateShortcut(Path.Combine(Shell.MenuFolder, "وكيل.lnk"), exe, "", installDir, icon, "تشغيل وكيل على هذا الجهاز");
                 Shell.CreateShortcut(Path.Combine(Shell.MenuFolder, "وكيل - شبكة المكتب.lnk"), exe, "--network", installDir, icon, "تشغيل وكيل ليدخل إليه المحامون من أجهزة المكتب");
                 Shell.CreateShortcut(Path.Combine(Shell.MenuFolder, "إزالة وكيل.lnk"), exe, "--uninstall", installDir, icon, "إزالة وكيل");
                 if (autostart) Shell.CreateShortcut(Shell.StartupShortcut, exe, "--network --background", installDir, icon, "تشغيل وكيل تلقائياً لشبكة المكتب");
                 else if (Shell.ShortcutInto(Shell.StartupShortcut, installDir)) File.Delete(Shell.StartupShortcut);
-                Shell.RegisterApp(installDir, "1.6.1");
+                Shell.RegisterApp(installDir, Build.Version);
             }
             Shell.WriteOptions(installDir, network, autostart);
             if (win != null) win.Close();
