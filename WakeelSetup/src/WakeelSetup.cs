@@ -116,14 +116,14 @@ internal static class Setup {
             pb.SetBounds(24, 16, 56, 56);
             head.Controls.Add(pb);
         }
-        var t1 = new Label();
-        t1.Text = "وكيل"; t1.ForeColor = Gold; t1.Font = new Font("Segoe UI Semibold", 18f);
-        t1.AutoSize = true; t1.Location = new Point(92, 10);
-        var t2 = new Label();
-        t2.Text = "برنامج تثبيت نظام إدارة مكاتب المحاماة — الإصدار 1.6.1";
-        t2.ForeColor = Color.FromArgb(200, 212, 228);
-        t2.AutoSize = true; t2.Location = new Point(94, 52);
-        head.Controls.AddRange(new Control[] { t1, t2 });
+        var title = new Label();
+        title.Text = "وكيل"; title.ForeColor = Gold; title.Font = new Font("Segoe UI Semibold", 18f);
+        title.AutoSize = true; title.Location = new Point(92, 10);
+        var subtitle = new Label();
+        subtitle.Text = "برنامج تثبيت نظام إدارة مكاتب المحاماة — الإصدار 1.6.1";
+        subtitle.ForeColor = Color.FromArgb(200, 212, 228);
+        subtitle.AutoSize = true; subtitle.Location = new Point(94, 52);
+        head.Controls.AddRange(new Control[] { title, subtitle });
 
         var how = new Label();
         how.Text = "كيف سيُستخدم هذا الجهاز؟"; how.Font = new Font("Segoe UI Semibold", 11f);
