@@ -40,9 +40,10 @@ public sealed class Office : IDisposable
     /// Copies the laid-out install folder to the given folder, and returns it.
     public string Install(string folder)
     {
-        foreach (string f in Directory.GetFiles(Path.Combine(Root, "WakeelSetup/bin/payload"), "*", SearchOption.AllDirectories))
+        string payload = Path.Combine(Root, "WakeelSetup/bin/payload");
+        foreach (string f in Directory.GetFiles(payload, "*", SearchOption.AllDirectories))
         {
-            string to = folder + f.Substring(Path.Combine(Root, "WakeelSetup/bin/payload").Length);
+            string to = folder + f.Substring(payload.Length);
             Directory.CreateDirectory(Path.GetDirectoryName(to));
             File.Copy(f, to);
         }
